@@ -147,16 +147,24 @@ public static class PreviewVisualizer
 
     private static void CreateLine()
     {
-        _lineObj = new GameObject("[RopePreview]Line");
-        _lineRenderer = _lineObj.AddComponent<LineRenderer>();
-        _lineRenderer.startWidth = 0.1f;
-        _lineRenderer.endWidth = 0.1f;
-        _lineRenderer.positionCount = 0;
-        _lineRenderer.useWorldSpace = true;
-        _lineRenderer.startColor = RopeLineColor;
-        _lineRenderer.endColor = RopeLineColor;
-        _lineRenderer.numCapVertices = 4;
-        _lineRenderer.numCornerVertices = 4;
+        _lineRenderer = CreateLineRenderer("[RopePreview]Line");
+        _lineObj = _lineRenderer.gameObject;
+    }
+
+    /// <summary>
+    /// 创建预览曲线用的 LineRenderer（锁链预览也用它）
+    /// </summary>
+    internal static LineRenderer CreateLineRenderer(string name)
+    {
+        var lineRenderer = new GameObject(name).AddComponent<LineRenderer>();
+        lineRenderer.startWidth = 0.1f;
+        lineRenderer.endWidth = 0.1f;
+        lineRenderer.positionCount = 0;
+        lineRenderer.useWorldSpace = true;
+        lineRenderer.startColor = RopeLineColor;
+        lineRenderer.endColor = RopeLineColor;
+        lineRenderer.numCapVertices = 4;
+        lineRenderer.numCornerVertices = 4;
 
         // 使用 Unity 内置 shader，优先选 Sprites/Default 这种不依赖场景 shader 的
         var shader = Shader.Find("Sprites/Default");
@@ -165,7 +173,8 @@ public static class PreviewVisualizer
         if (shader == null)
             shader = Shader.Find("Hidden/Internal-Colored");
         if (shader != null)
-            _lineRenderer.material = new Material(shader);
+            lineRenderer.material = new Material(shader);
+        return lineRenderer;
     }
 
     public static void Dispose()

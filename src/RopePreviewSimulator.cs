@@ -29,7 +29,7 @@ public static class RopePreviewSimulator
         // Clears any previous clones, so at most one preview rope exists.
         StopPreview();
 
-        if (!RaycastAnchor(shooter, out RaycastHit hit))
+        if (!RaycastAnchor(shooter.maxLength, out RaycastHit hit))
         {
             Plugin.Log?.LogInfo("[绳索炮预览] 射线未命中任何地面，不显示预览");
             return false;
@@ -46,7 +46,7 @@ public static class RopePreviewSimulator
     /// <summary>
     /// 从相机中心向前投射射线，命中目标可用地面
     /// </summary>
-    private static bool RaycastAnchor(RopeShooter shooter, out RaycastHit hit)
+    internal static bool RaycastAnchor(float maxLength, out RaycastHit hit)
     {
         hit = default;
         var cam = Camera.main;
@@ -59,7 +59,7 @@ public static class RopePreviewSimulator
             cam.transform.position,
             cam.transform.forward,
             out hit,
-            shooter.maxLength,
+            maxLength,
             (int)HelperFunctions.LayerType.Map.ToLayerMask(),
             QueryTriggerInteraction.UseGlobal);
     }
