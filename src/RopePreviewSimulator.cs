@@ -60,7 +60,7 @@ public static class RopePreviewSimulator
             cam.transform.forward,
             out hit,
             maxLength,
-            (int)HelperFunctions.LayerType.Map.ToLayerMask(),
+            HelperFunctions.LayerType.Map.ToLayerMask(),
             QueryTriggerInteraction.UseGlobal);
     }
 
